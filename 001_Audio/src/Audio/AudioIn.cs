@@ -1,0 +1,198 @@
+using System;
+using System.Runtime.InteropServices;
+using AudioLowLevel;
+
+namespace AudioIn
+{
+	#region BufferIn class
+	internal class BufferIn : IDisposable
+	{
+		private Wave.WAVEHDR myHdr;
+		private GCHandle myHdrHandle;
+		private byte[] myData;
+		private GCHandle myDataHandle;
+		private IntPtr myaif;
+		private AudioCapture myain;
+		#region construction/destruction
+		public BufferIn(IntPtr aif, AudioCapture ain)
+		{
+			myaif = aif;
+			myain = ain;
+		}
+
+		public bool Init( int size )
+		{// allocate memory, send to driver
+			myHdr = new Wave.WAVEHDR();
+
+			myHdrHandle = GCHandle.Alloc( myHdr, GCHandleType.Pinned );
+			myData = new byte[size];
+			myDataHandle = GCHandle.Alloc( myData, GCHandleType.Pinned);
+			myHdr.dwUser = (IntPtr)GCHandle.Alloc(myain);
+			myHdr.lpData = myDataHandle.AddrOfPinnedObject();
+			myHdr.dwBufferLength = size;
+			Wave.waveInPrepareHeader( myaif, ref myHdr, 
+				(uint)Marshal.SizeOf(myHdr) );
+			if (Wave.waveInAddBuffer( myaif, ref myHdr, 
+				(uint)Marshal.SizeOf(myHdr) ) != 0)
+				return false;
+			return true;
+		}
+
+		public void Dispose()
+		{
+			Wave.waveInUnprepareHeader( myaif, ref myHdr, 
+				(uint)Marshal.SizeOf(myHdr) );
+		}
+		#endregion
+		#region callback functions
+		internal static void WaveInProc(IntPtr hdrvr, int uMsg, int dwUser, 
+			ref Wave.WAVEHDR wavhdr, int dwParam2)
+		{//need to know when buffer is done recording, so wait for MM_WIM_DATA
+			if (uMsg == Wave.MM_WIM_DATA)
+			{
+				try
+				{//get back reference to client AudioIO class
+					GCHandle gch = (GCHandle)wavhdr.dwUser;
+					AudioCapture ain = (AudioCapture)gch.Target;
+					//tell client this buffer is done
+					ain.BlockDone();
+				}
+				catch
+				{
+				}
+			}
+		}
+		#endregion
+
+		public int GetData( ref IntPtr data)
+		{
+			data = myHdr.lpData;
+			return myHdr.dwBufferLength;
+		}
+	}
+	#endregion
+	#region AudioCapture class
+	// receives blocks of audio, places them on buffer to be saved to file
+	public class AudioCapture : IDisposable
+	{
+		public delegate void BufferReadyDelegate( byte[] buffer, int size );
+
+		BufferReadyDelegate myBufferReady;
+
+		Wave.DoneCallback myBufferProc;
+
+		private IntPtr aif = IntPtr.Zero; // handle to waveform audio device
+
+		private Wave.PCMWAVEFORMAT PcmFormat;
+
+		private BufferIn[] BuffersIn = null;
+
+		private int curBlock;
+
+		private int nBlocks;
+
+		private uint	bufferSize;
+
+		private bool inited = false;
+
+		private bool isRecording = false;
+
+		public AudioCapture(BufferReadyDelegate nBufferReady )
+		{
+			myBufferReady = nBufferReady;
+			nBlocks = 10;
+		}
+
+		public bool Load( int curDevice, Int16 nSamples, 
+			Int16 nBits, uint nBufferSize )
+		{//just open wave audio system
+			if (isRecording)
+				return false;
+			if (inited)
+				return true;
+			bufferSize = nBufferSize;
+			myBufferProc = new Wave.DoneCallback( BufferIn.WaveInProc );
+			PcmFormat = new Wave.PCMWAVEFORMAT( nSamples, nBits );
+			if (Wave.waveInOpen(ref aif, curDevice, ref PcmFormat, myBufferProc, 
+				0, Wave.CALLBACK_FUNCTION ) != 0)
+				return false;
+			BuffersIn = new BufferIn[nBlocks+1];
+			BuffersIn[0] = new BufferIn( aif, this );
+			BuffersIn[1] = new BufferIn( aif, this );
+			if (!InitBuffer( 0 ) || !InitBuffer(1) )
+				return false;
+			curBlock = 0;
+			inited = true;
+			return true;
+		}
+		public bool InitBuffer( int bufIndex )
+		{
+			if (BuffersIn[bufIndex] == null)
+				BuffersIn[bufIndex] = new BufferIn( aif, this );
+			if (!BuffersIn[bufIndex].Init((int)bufferSize))
+				return false;
+			return true;
+		}
+
+		public void BlockDone( )
+		{
+			short nextBlock = (short)((curBlock == nBlocks) ? 0 : 
+				curBlock+1); 
+			InitBuffer(nextBlock);
+			IntPtr data = IntPtr.Zero;
+			int dataSize = 0;
+			dataSize = BuffersIn[curBlock].GetData(ref data);
+			byte[] buffer = new byte[dataSize];
+			Marshal.Copy (data, buffer, 0, dataSize);
+			BuffersIn[curBlock].Dispose();
+			myBufferReady( buffer, dataSize);
+			curBlock = nextBlock;
+		}
+
+		public bool Start( )
+		{// start waveform recording
+			if (!inited || isRecording)
+				return false;
+			if (Wave.waveInStart( aif ) != 0)
+				return false;
+			isRecording = true;
+			return true;
+		}
+
+		public void Stop( )
+		{
+			Wave.waveInStop( aif );
+			FreeBuffers();
+			isRecording = false;
+		}
+
+		public void Dispose()
+		{
+			myBufferProc = null;
+			//when AudioCapture disposed 
+			//(by doc close, app close) make sure clean up
+			FreeBuffers();
+		}
+
+		private void FreeBuffers()
+		{
+			inited = false;
+			if (BuffersIn != null)
+			{
+				for (int i = 0; i < BuffersIn.Length; i++)
+				{
+					if (BuffersIn[i] != null)
+					{
+						BuffersIn[i].Dispose();
+						BuffersIn[i] = null;
+					}
+				}
+				BuffersIn = null;
+			}
+			Wave.waveInClose(aif);
+			aif = IntPtr.Zero;
+		}
+
+	}
+	#endregion
+}

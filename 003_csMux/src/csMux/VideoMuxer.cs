@@ -1,0 +1,89 @@
+using System;
+using System.Text;
+using Video;
+using Network;
+using System.Drawing;
+
+using System.Threading;
+
+
+namespace Mux
+{
+    public class VideoMuxer
+    {
+        private VideoCapture vCapt;
+        private NetServer netServ;
+
+        private bool keyFrameLowQ;
+        private ushort keyFrameCount;
+        private int refreshTime;
+
+        private bool isRunning;
+        private ushort counter;
+        private Rectangle area;
+
+        private Thread captThr;
+
+        public VideoMuxer(Rectangle area, bool keyFrameHighQ, ushort keyFrameCount,
+                                    int refreshTime, string netAddr, int netPort)
+        {
+            this.area = area;
+            this.keyFrameLowQ = !keyFrameHighQ;
+            this.keyFrameCount = keyFrameCount;
+            this.refreshTime = refreshTime;
+
+            counter = 0;
+            netServ = new NetServer(netAddr, netPort);
+
+
+            captThr = new Thread(new ThreadStart(CaptureAndSend));
+            captThr.Start();
+
+        }
+
+        public void Stop()
+        {
+            isRunning = false;
+            captThr.Join();
+            vCapt = null;
+
+        }
+
+        public void CaptureAndSend()
+        {
+            vCapt = new VideoCapture(area);
+            isRunning = true;
+
+            int lpCount = 0;
+            while (isRunning)
+            {
+                VIDEOPACKET VP;
+                byte[] tmpA, tmpA2;
+                if (lpCount == 0)
+                {
+                    tmpA = vCapt.getKeyFrame(keyFrameLowQ);
+                    lpCount = keyFrameCount;
+                    VP = new VIDEOPACKET(DateTime.UtcNow, tmpA.Length, tmpA, true);
+                }
+                else
+                {
+
+                    tmpA = vCapt.getInterFrame();
+                    VP = new VIDEOPACKET(DateTime.UtcNow, tmpA.Length, tmpA, false);
+                }
+
+                tmpA2 = VP.GetBytes();
+                netServ.sendByte(tmpA2, tmpA2.Length, counter);
+                lpCount--;
+                if (counter == 65535)
+                    counter = 0;
+                else
+                    counter++;
+                System.Threading.Thread.Sleep(Math.Max(0, refreshTime - 50));
+            }
+
+
+        }
+
+    }
+}
