@@ -138,7 +138,7 @@ namespace AudioIn
 		{
 			short nextBlock = (short)((curBlock == nBlocks) ? 0 : 
 				curBlock+1); 
-			InitBuffer(nextBlock);
+			InitBuffer((nextBlock == nBlocks) ? 0 : nextBlock+1);
 			IntPtr data = IntPtr.Zero;
 			int dataSize = 0;
 			dataSize = BuffersIn[curBlock].GetData(ref data);

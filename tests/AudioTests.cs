@@ -1,0 +1,101 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using AudioIn;
+using AudioLowLevel;
+using AudioOut;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public class AudioTests
+{
+	public static byte[] Noise(int size)
+	{
+		byte[] data = new byte[size];
+		new Random(size).NextBytes(data);
+		return data;
+	}
+
+	public static string TempFile(byte[] content)
+	{
+		string path = Path.GetTempFileName();
+		File.WriteAllBytes(path, content);
+		return path;
+	}
+
+	[Fact]
+	public void RecordHandsOnTheInputBlockAfterBlock()
+	{
+		byte[] input = Noise(4410 * 5);
+		Environment.SetEnvironmentVariable("WINMM_INPUT", TempFile(input));
+		var blocks = new List<byte[]>();
+		var capture = new AudioCapture((buffer, size) => { lock (blocks) blocks.Add(buffer.Take(size).ToArray()); });
+		Assert.True(capture.Load(-1, 22050, 16, 4410));
+		Assert.True(capture.Start());
+		Thread.Sleep(800);
+		capture.Stop();
+		capture.Dispose();
+		Environment.SetEnvironmentVariable("WINMM_INPUT", null);
+		Assert.True(blocks.Count >= 5);
+		Assert.Equal(input, blocks.Take(5).SelectMany(b => b).ToArray());
+	}
+
+	[Fact]
+	public void PlayWritesBothBuffersInOrder()
+	{
+		string output = TempFile(new byte[0]);
+		Environment.SetEnvironmentVariable("WINMM_OUTPUT", output);
+		var done = new List<short>();
+		var player = new AudioPlayer(-1, 22050, 16, curBuf => { lock (done) done.Add(curBuf); });
+		Assert.True(player.Load());
+		player.InitBuffer(0, Noise(4410), 4410);
+		player.InitBuffer(1, Noise(2205), 2205);
+		Thread.Sleep(700);
+		Environment.SetEnvironmentVariable("WINMM_OUTPUT", null);
+		Assert.Equal(new short[] { 0, 1 }, done);
+		Assert.Equal(Noise(4410).Concat(Noise(2205)), File.ReadAllBytes(output));
+	}
+
+	[Fact]
+	public void DeviceListHasTheOneDevice()
+	{
+		var devices = new Device();
+		Device.aDevice first = devices.getNextDevice();
+		Assert.Equal(0, first.num);
+		Assert.Equal("Stand-in sound card", first.name.TrimEnd('\0'));
+		Assert.Equal(-1, devices.getNextDevice().num);
+	}
+
+	[Fact]
+	public void PointerPositionIsRelativeToTheArea()
+	{
+		var mouse = new MouseCapture(new Rectangle(100, 100, 200, 200));
+		Point point = Point.Empty;
+		Cursor.Position = new Point(150, 170);
+		Assert.True(mouse.getPosition(ref point));
+		Assert.Equal(new Point(50, 70), point);
+		Cursor.Position = new Point(10, 10);
+		Assert.False(mouse.getPosition(ref point));
+	}
+
+	[Fact]
+	public void PointerIconIsHandedOnOnlyWhenItChanges()
+	{
+		var mouse = new MouseCapture(new Rectangle(0, 0, 100, 100));
+		byte[] icon = null;
+		for (int i = 0; i < 11; i++)
+			mouse.getPointer(ref icon);
+		Assert.True(mouse.getPointer(ref icon));
+		Assert.Equal(32, new Icon(new MemoryStream(icon)).Width);
+		Assert.False(mouse.getPointer(ref icon));
+		Environment.SetEnvironmentVariable("USER32_CURSOR", TempFile(Noise(32 * 32 * 4)));
+		Assert.True(mouse.getPointer(ref icon));
+		Assert.False(mouse.getPointer(ref icon));
+		Environment.SetEnvironmentVariable("USER32_CURSOR", null);
+	}
+}
