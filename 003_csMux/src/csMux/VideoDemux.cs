@@ -55,6 +55,11 @@ namespace Mux
             if (vPlayer != null)
             {
                 netClient.Close();
+                while (gpThr.IsAlive || syncThr.IsAlive)
+                {   // Mono pumps no messages in Join, and a worker may wait in Invoke
+                    Application.DoEvents();
+                    Thread.Sleep(10);
+                }
                 vPlayer.Close();
                 gpThr.Join();
                 syncThr.Join();

@@ -1,0 +1,60 @@
+using System;
+using System.Collections;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Mux;
+using Video;
+using Xunit;
+
+public class MuxTests
+{
+	[Fact]
+	public void SoundGoesFromServerToClient()
+	{
+		byte[] input = AudioTests.Noise(4410 * 40);
+		string output = AudioTests.TempFile(new byte[0]);
+		Environment.SetEnvironmentVariable("WINMM_INPUT", AudioTests.TempFile(input));
+		Environment.SetEnvironmentVariable("WINMM_OUTPUT", output);
+		var queue = Queue.Synchronized(new Queue());
+		var client = new AudioDemuxer(queue, "127.0.0.1", 47021, -1, 22050, 16, 1000);
+		var server = new AudioMuxer(new Rectangle(0, 0, 300, 300), "127.0.0.1", 47021, -1, 22050, 16, 4410);
+		Thread.Sleep(2500);
+		server.AudioInStop();
+		client.Stop();
+		Environment.SetEnvironmentVariable("WINMM_INPUT", null);
+		Environment.SetEnvironmentVariable("WINMM_OUTPUT", null);
+		byte[] played = File.ReadAllBytes(output);
+		Assert.True(played.Length >= 4410 * 5, "played " + played.Length);
+		Assert.Equal(input.Take(played.Length), played);
+		Assert.True(queue.Count > 0);
+	}
+
+	[Fact]
+	public void PictureGoesFromServerToClient()
+	{
+		Panel panel;
+		Form scene = VideoTests.Scene(Color.Red, out panel);
+		scene.Location = new Point(700, 500);
+		VideoTests.Settle();
+		var server = new VideoMuxer(new Rectangle(700, 500, 160, 120), true, 5, 200, "127.0.0.1", 47022);
+		var client = new VideoDemuxer(new Queue(), "127.0.0.1", 47022);
+		VideoPlayer player = Application.OpenForms.OfType<VideoPlayer>().Single();
+		for (int i = 0; i < 25 && player.BackgroundImage == null; i++)
+			VideoTests.Settle();
+		panel.BackColor = Color.Blue;
+		for (int i = 0; i < 3; i++)
+			VideoTests.Settle();
+		var shown = new Bitmap(player.BackgroundImage);
+		Thread.Sleep(500); // without messages pumped, a worker now waits in Invoke
+		client.Stop();
+		server.Stop();
+		scene.Close();
+		Assert.Equal(new Size(160, 120), shown.Size);
+		Assert.True(VideoTests.Near(Color.Red, shown.GetPixel(10, 10), 16));
+		Assert.True(VideoTests.Near(Color.Blue, shown.GetPixel(60, 50), 16));
+		Assert.True(player.IsDisposed);
+	}
+}
