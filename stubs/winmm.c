@@ -37,11 +37,25 @@ static double now(void)
 	return t.tv_sec + t.tv_nsec / 1e9;
 }
 
+typedef struct { DEVICE *device; HDR hdr; } DONE;
+
+/* Each callback runs on a thread of its own that ends with it: Mono waits at exit
+ * for every thread that ran managed code, and a device left open must not hold it. */
+static void *deliver(void *arg)
+{
+	DONE *done = arg;
+	DEVICE *d = done->device;
+	d->callback(d, d->input ? MM_WIM_DATA : MM_WOM_DONE, 0, &done->hdr, 0);
+	return NULL;
+}
+
 static void *run(void *arg)
 {
 	DEVICE *d = arg;
 	double due = 0;
 	HDR h;
+	DONE done;
+	pthread_t caller;
 	pthread_mutex_lock(&d->lock);
 	while (!d->closing) {
 		if (!d->count || !d->started || d->paused) {
@@ -73,7 +87,10 @@ static void *run(void *arg)
 			fflush(d->file);
 		}
 		h.flags |= 1; /* WHDR_DONE */
-		d->callback(d, d->input ? MM_WIM_DATA : MM_WOM_DONE, 0, &h, 0);
+		done.device = d;
+		done.hdr = h;
+		pthread_create(&caller, NULL, deliver, &done);
+		pthread_join(caller, NULL);
 		pthread_mutex_lock(&d->lock);
 	}
 	pthread_mutex_unlock(&d->lock);
@@ -127,8 +144,7 @@ static int close_device(DEVICE *d)
 	if (!d)
 		return 5;
 	set(d, &d->closing, 1);
-	if (!pthread_equal(d->thread, pthread_self()))
-		pthread_join(d->thread, NULL);
+	pthread_join(d->thread, NULL);
 	if (d->file)
 		fclose(d->file);
 	return 0; /* the device itself is kept: a late callback may still name it */

@@ -38,7 +38,7 @@ namespace Mux
 
             netClient = new NetClient(addr, port);
 
-            isRunning = false;
+            isRunning = true; // before the thread that loops on it starts
 
           
 

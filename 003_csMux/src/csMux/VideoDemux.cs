@@ -31,7 +31,7 @@ namespace Mux
 
             syncQueue = tsqueue;
 
-            isRunning = false;
+            isRunning = true; // before the thread that loops on it starts
 
             gpThr = new Thread(new ThreadStart(GetPacketThread));
             gpThr.Start();
