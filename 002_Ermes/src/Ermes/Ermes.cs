@@ -569,6 +569,7 @@ namespace Ermes
 			}
 			abox=null;
 			hbox=null;
+			ErmesIcon.Dispose(); // Mono's NotifyIcon does not join components
 			base.Dispose();
 		}
 	}
