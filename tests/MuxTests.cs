@@ -33,6 +33,34 @@ public class MuxTests
 	}
 
 	[Fact]
+	public void SoundPausesWhenPacketsRunShortAndPlaysAgain()
+	{
+		byte[] first = AudioTests.Noise(4410 * 40), second = AudioTests.Noise(4410 * 41);
+		string output = AudioTests.TempFile(new byte[0]);
+		Environment.SetEnvironmentVariable("WINMM_OUTPUT", output);
+		Environment.SetEnvironmentVariable("WINMM_INPUT", AudioTests.TempFile(first));
+		var client = new AudioDemuxer(Queue.Synchronized(new Queue()), "127.0.0.1", 47023, -1, 22050, 16, 300);
+		var server = new AudioMuxer(new Rectangle(0, 0, 300, 300), "127.0.0.1", 47023, -1, 22050, 16, 4410);
+		Thread.Sleep(1500);
+		server.AudioInStop();
+		Thread.Sleep(1000);
+		long paused = new FileInfo(output).Length;
+		Thread.Sleep(500);
+		Assert.Equal(paused, new FileInfo(output).Length);
+		Environment.SetEnvironmentVariable("WINMM_INPUT", AudioTests.TempFile(second));
+		server = new AudioMuxer(new Rectangle(0, 0, 300, 300), "127.0.0.1", 47023, -1, 22050, 16, 4410);
+		Thread.Sleep(1500);
+		server.AudioInStop();
+		client.Stop();
+		Environment.SetEnvironmentVariable("WINMM_INPUT", null);
+		Environment.SetEnvironmentVariable("WINMM_OUTPUT", null);
+		byte[] played = File.ReadAllBytes(output).Skip((int)paused).ToArray();
+		Assert.True(played.Length >= 4410 * 3, "played again " + played.Length);
+		// the one packet left when they ran short plays first, then the new ones
+		Assert.Equal(second.Take(played.Length - 4410), played.Skip(4410));
+	}
+
+	[Fact]
 	public void PictureGoesFromServerToClient()
 	{
 		Panel panel;
