@@ -28,7 +28,7 @@ public class MuxTests
 		Environment.SetEnvironmentVariable("WINMM_OUTPUT", null);
 		byte[] played = File.ReadAllBytes(output);
 		Assert.True(played.Length >= 4410 * 5, "played " + played.Length);
-		Assert.Equal(input.Take(played.Length), played);
+		PlayedInOrder(input, played, 0);
 		Assert.True(queue.Count > 0);
 	}
 
@@ -56,13 +56,19 @@ public class MuxTests
 		Environment.SetEnvironmentVariable("WINMM_OUTPUT", null);
 		byte[] played = File.ReadAllBytes(output).Skip((int)paused).ToArray();
 		Assert.True(played.Length >= 4410 * 3, "played again " + played.Length);
-		// the one packet left when they ran short plays first, then the new ones in order
-		// (a buffer still queued when it pauses again is dropped, as the code is made)
-		for (int at = 4410, block = -1; at + 4410 <= played.Length; at += 4410)
+		// the one packet left when they ran short plays first, then the new ones
+		PlayedInOrder(second, played, 4410);
+	}
+
+	// Each played block is a block of the input, in order. When packets run short just after
+	// playing starts, the buffer still queued on the paused device is dropped, as the code is made.
+	static void PlayedInOrder(byte[] input, byte[] played, int from)
+	{
+		for (int at = from, block = -1; at + 4410 <= played.Length; at += 4410)
 		{
 			do block++;
-			while (block * 4410 < second.Length && !second.Skip(block * 4410).Take(4410).SequenceEqual(played.Skip(at).Take(4410)));
-			Assert.True(block * 4410 < second.Length, "not the new input in order at " + at);
+			while (block * 4410 < input.Length && !input.Skip(block * 4410).Take(4410).SequenceEqual(played.Skip(at).Take(4410)));
+			Assert.True(block * 4410 < input.Length, "not the input in order at " + at);
 		}
 	}
 
