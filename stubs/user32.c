@@ -1,5 +1,5 @@
 /* Stand-in for user32.dll (the pointer API), loaded by Mono as libuser32.so in its place.
- * Only GetCursorInfo, CopyIcon and GetIconInfo, as MouseCapture.getPointer calls them.
+ * Only GetCursorInfo, CopyIcon, GetIconInfo and DestroyIcon, as MouseCapture.getPointer calls them.
  * The pointer always shows; its icon is a libgdiplus bitmap, as Mono takes an HICON to be.
  * Its 32x32 picture is read from the raw BGRA file named by USER32_CURSOR, else a triangle. */
 #include <stdio.h>
@@ -49,9 +49,14 @@ void *CopyIcon(void *icon)
 	return icon && GdipCloneImage(icon, &copy) == 0 ? copy : NULL;
 }
 
+/* As in Windows, the bitmap handed out is the caller's to delete (DeleteObject, stubs/gdi32.c). */
 int GetIconInfo(void *icon, ICONINFO *info)
 {
 	memset(info, 0, sizeof *info);
-	info->hbmColor = icon;
-	return icon != NULL;
+	return icon && GdipCloneImage(icon, &info->hbmColor) == 0;
+}
+
+int DestroyIcon(void *icon)
+{
+	return icon && GdipDisposeImage(icon) == 0;
 }

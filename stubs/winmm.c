@@ -1,6 +1,8 @@
 /* Stand-in for winmm.dll (the sound card), loaded by Mono as libwinmm.so in its place.
  * Only the waveIn/waveOut functions that 001_Audio calls. One device; a buffer is done
  * when the time its bytes take at the format's rate has passed, in the order it was added.
+ * As winmm does, it keeps the caller's header, writes to it when done and hands it back;
+ * a reset returns what is queued, and a device with buffers queued does not close.
  * Input is read from the raw PCM file named by WINMM_INPUT (silence without one or past
  * its end); what is played is appended to the file named by WINMM_OUTPUT. */
 #include <pthread.h>
@@ -19,11 +21,11 @@ typedef struct { char *data; int length, recorded; void *user; int flags, loops;
 typedef void (*CALLBACK)(void *dev, int msg, int user, HDR *hdr, int param);
 
 typedef struct {
-	int input, started, paused, closing;
+	int input, started, paused, closing, resets;
 	int bytesPerSec;
 	CALLBACK callback;
 	FILE *file;
-	HDR queue[MAXQ];
+	HDR *queue[MAXQ];
 	int head, count;
 	pthread_t thread;
 	pthread_mutex_t lock;
@@ -37,7 +39,7 @@ static double now(void)
 	return t.tv_sec + t.tv_nsec / 1e9;
 }
 
-typedef struct { DEVICE *device; HDR hdr; } DONE;
+typedef struct { DEVICE *device; HDR *hdr; } DONE;
 
 /* Each callback runs on a thread of its own that ends with it: Mono waits at exit
  * for every thread that ran managed code, and a device left open must not hold it. */
@@ -45,17 +47,25 @@ static void *deliver(void *arg)
 {
 	DONE *done = arg;
 	DEVICE *d = done->device;
-	d->callback(d, d->input ? MM_WIM_DATA : MM_WOM_DONE, 0, &done->hdr, 0);
+	d->callback(d, d->input ? MM_WIM_DATA : MM_WOM_DONE, 0, done->hdr, 0);
 	return NULL;
+}
+
+static void give_back(DEVICE *d, HDR *h)
+{
+	DONE done = { d, h };
+	pthread_t caller;
+	h->flags |= 1; /* WHDR_DONE */
+	pthread_create(&caller, NULL, deliver, &done);
+	pthread_join(caller, NULL);
 }
 
 static void *run(void *arg)
 {
 	DEVICE *d = arg;
 	double due = 0;
-	HDR h;
-	DONE done;
-	pthread_t caller;
+	HDR *h;
+	int resets;
 	pthread_mutex_lock(&d->lock);
 	while (!d->closing) {
 		if (!d->count || !d->started || d->paused) {
@@ -64,33 +74,30 @@ static void *run(void *arg)
 			continue;
 		}
 		h = d->queue[d->head];
+		resets = d->resets;
 		if (due == 0)
 			due = now();
-		due += (double)h.length / d->bytesPerSec;
+		due += (double)h->length / d->bytesPerSec;
 		pthread_mutex_unlock(&d->lock);
 		while (now() < due) {
 			struct timespec t = { 0, 5000000 };
 			nanosleep(&t, NULL);
 		}
 		pthread_mutex_lock(&d->lock);
-		if (d->closing || d->paused)
+		if (d->closing || d->paused || d->resets != resets)
 			continue;
 		d->head = (d->head + 1) % MAXQ;
 		d->count--;
 		pthread_mutex_unlock(&d->lock);
 		if (d->input) {
-			size_t n = d->file ? fread(h.data, 1, h.length, d->file) : 0;
-			memset(h.data + n, 0, h.length - n);
-			h.recorded = h.length;
+			size_t n = d->file ? fread(h->data, 1, h->length, d->file) : 0;
+			memset(h->data + n, 0, h->length - n);
+			h->recorded = h->length;
 		} else if (d->file) {
-			fwrite(h.data, 1, h.length, d->file);
+			fwrite(h->data, 1, h->length, d->file);
 			fflush(d->file);
 		}
-		h.flags |= 1; /* WHDR_DONE */
-		done.device = d;
-		done.hdr = h;
-		pthread_create(&caller, NULL, deliver, &done);
-		pthread_join(caller, NULL);
+		give_back(d, h);
 		pthread_mutex_lock(&d->lock);
 	}
 	pthread_mutex_unlock(&d->lock);
@@ -133,7 +140,7 @@ static int add(DEVICE *d, HDR *hdr)
 	if (d->count == MAXQ)
 		result = 1;
 	else
-		d->queue[(d->head + d->count++) % MAXQ] = *hdr;
+		d->queue[(d->head + d->count++) % MAXQ] = hdr;
 	pthread_cond_signal(&d->wake);
 	pthread_mutex_unlock(&d->lock);
 	return result;
@@ -143,11 +150,32 @@ static int close_device(DEVICE *d)
 {
 	if (!d)
 		return 5;
+	if (d->count)
+		return 33; /* WAVERR_STILLPLAYING */
 	set(d, &d->closing, 1);
 	pthread_join(d->thread, NULL);
 	if (d->file)
 		fclose(d->file);
 	return 0; /* the device itself is kept: a late callback may still name it */
+}
+
+/* Stops the device and hands back each queued buffer, done, in order. */
+static int reset(DEVICE *d)
+{
+	HDR *queued[MAXQ];
+	int i, n;
+	if (!d)
+		return 5;
+	pthread_mutex_lock(&d->lock);
+	for (n = 0; d->count; n++, d->count--, d->head = (d->head + 1) % MAXQ)
+		queued[n] = d->queue[d->head];
+	d->resets++;
+	if (d->input)
+		d->started = 0;
+	pthread_mutex_unlock(&d->lock);
+	for (i = 0; i < n; i++)
+		give_back(d, queued[i]);
+	return 0;
 }
 
 static int none(void) { return 0; }
@@ -158,6 +186,8 @@ int waveInClose(DEVICE *d) { return close_device(d); }
 int waveOutClose(DEVICE *d) { return close_device(d); }
 int waveInStart(DEVICE *d) { return d ? set(d, &d->started, 1) : 5; }
 int waveInStop(DEVICE *d) { return d ? set(d, &d->started, 0) : 5; }
+int waveInReset(DEVICE *d) { return reset(d); }
+int waveOutReset(DEVICE *d) { return reset(d); }
 int waveOutPause(DEVICE *d) { return d ? set(d, &d->paused, 1) : 5; }
 int waveOutRestart(DEVICE *d) { return d ? set(d, &d->paused, 0) : 5; }
 int waveInAddBuffer(DEVICE *d, HDR *h, unsigned size) { return add(d, h); }
@@ -168,14 +198,19 @@ int waveOutPrepareHeader(void) { return none(); }
 int waveOutUnprepareHeader(void) { return none(); }
 int waveInGetNumDevs(void) { return 1; }
 
-int waveInGetDevCaps(unsigned id, unsigned char *caps, unsigned size)
+/* The capabilities as winmm has them: WAVEINCAPSA (48 bytes, the name in single bytes)
+ * and WAVEINCAPSW (80 bytes, the name in UTF-16). */
+static int caps(unsigned id, unsigned char *caps, unsigned size, int wide)
 {
 	const char *name = "Stand-in sound card";
 	int i;
-	if (id != 0 || size < 80)
+	if (id != 0 || size < (wide ? 80 : 48))
 		return 2; /* MMSYSERR_BADDEVICEID */
 	memset(caps, 0, size);
 	for (i = 0; name[i]; i++)
-		caps[8 + 2 * i] = name[i];
+		caps[8 + (wide ? 2 * i : i)] = name[i];
 	return 0;
 }
+
+int waveInGetDevCapsA(unsigned id, unsigned char *c, unsigned size) { return caps(id, c, size, 0); }
+int waveInGetDevCapsW(unsigned id, unsigned char *c, unsigned size) { return caps(id, c, size, 1); }

@@ -28,13 +28,21 @@ public class AudioTests
 		return path;
 	}
 
+	// The driver holds on to the queued headers while a collection moves objects and new ones take their place.
+	static void MoveObjects()
+	{
+		GC.Collect();
+		for (int i = 0; i < 100000; i++)
+			new byte[100].ToString();
+	}
+
 	[Fact]
 	public void RecordHandsOnTheInputBlockAfterBlock()
 	{
 		byte[] input = Noise(4410 * 5);
 		Environment.SetEnvironmentVariable("WINMM_INPUT", TempFile(input));
 		var blocks = new List<byte[]>();
-		var capture = new AudioCapture((buffer, size) => { lock (blocks) blocks.Add(buffer.Take(size).ToArray()); });
+		var capture = new AudioCapture((buffer, size) => { lock (blocks) blocks.Add(buffer.Take(size).ToArray()); MoveObjects(); });
 		Assert.True(capture.Load(-1, 22050, 16, 4410));
 		Assert.True(capture.Start());
 		Thread.Sleep(800);
@@ -51,14 +59,20 @@ public class AudioTests
 		string output = TempFile(new byte[0]);
 		Environment.SetEnvironmentVariable("WINMM_OUTPUT", output);
 		var done = new List<short>();
-		var player = new AudioPlayer(-1, 22050, 16, curBuf => { lock (done) done.Add(curBuf); });
+		var player = new AudioPlayer(-1, 44100, 16, curBuf => { lock (done) done.Add(curBuf); });
 		Assert.True(player.Load());
-		player.InitBuffer(0, Noise(4410), 4410);
-		player.InitBuffer(1, Noise(2205), 2205);
+		player.InitBuffer(0, Noise(8820), 8820);
+		player.InitBuffer(1, Noise(4410), 4410);
+		MoveObjects();
 		Thread.Sleep(700);
-		Environment.SetEnvironmentVariable("WINMM_OUTPUT", null);
 		Assert.Equal(new short[] { 0, 1 }, done);
-		Assert.Equal(Noise(4410).Concat(Noise(2205)), File.ReadAllBytes(output));
+		Assert.Equal(Noise(8820).Concat(Noise(4410)), File.ReadAllBytes(output));
+		// disposed while buffers are queued: they are handed back unplayed and the device closes
+		player.InitBuffer(0, Noise(8820), 8820);
+		player.Dispose();
+		Thread.Sleep(400);
+		Environment.SetEnvironmentVariable("WINMM_OUTPUT", null);
+		Assert.Equal(8820 + 4410, new FileInfo(output).Length);
 	}
 
 	[Fact]

@@ -96,5 +96,10 @@ public class MuxTests
 		Assert.True(VideoTests.Near(Color.Red, shown.GetPixel(10, 10), 16));
 		Assert.True(VideoTests.Near(Color.Blue, shown.GetPixel(60, 50), 16));
 		Assert.True(player.IsDisposed);
+		Assert.True(System.Threading.Tasks.Task.Run(() => // Stop at once, before the capture thread runs
+		{
+			for (int i = 0; i < 10; i++)
+				new VideoMuxer(new Rectangle(700, 500, 160, 120), true, 5, 50, "127.0.0.1", 47022).Stop();
+		}).Wait(10000), "Stop at once hangs");
 	}
 }

@@ -7,7 +7,7 @@ namespace AudioIn
 	#region BufferIn class
 	internal class BufferIn : IDisposable
 	{
-		private Wave.WAVEHDR myHdr;
+		private Wave.WAVEHDR[] myHdr; // one header, pinned: the driver keeps its address
 		private GCHandle myHdrHandle;
 		private byte[] myData;
 		private GCHandle myDataHandle;
@@ -22,26 +22,32 @@ namespace AudioIn
 
 		public bool Init( int size )
 		{// allocate memory, send to driver
-			myHdr = new Wave.WAVEHDR();
+			myHdr = new Wave.WAVEHDR[1];
 
 			myHdrHandle = GCHandle.Alloc( myHdr, GCHandleType.Pinned );
 			myData = new byte[size];
 			myDataHandle = GCHandle.Alloc( myData, GCHandleType.Pinned);
-			myHdr.dwUser = (IntPtr)GCHandle.Alloc(myain);
-			myHdr.lpData = myDataHandle.AddrOfPinnedObject();
-			myHdr.dwBufferLength = size;
-			Wave.waveInPrepareHeader( myaif, ref myHdr, 
-				(uint)Marshal.SizeOf(myHdr) );
-			if (Wave.waveInAddBuffer( myaif, ref myHdr, 
-				(uint)Marshal.SizeOf(myHdr) ) != 0)
+			myHdr[0].dwUser = (IntPtr)GCHandle.Alloc(myain);
+			myHdr[0].lpData = myDataHandle.AddrOfPinnedObject();
+			myHdr[0].dwBufferLength = size;
+			Wave.waveInPrepareHeader( myaif, ref myHdr[0], 
+				(uint)Marshal.SizeOf(myHdr[0]) );
+			if (Wave.waveInAddBuffer( myaif, ref myHdr[0], 
+				(uint)Marshal.SizeOf(myHdr[0]) ) != 0)
 				return false;
 			return true;
 		}
 
 		public void Dispose()
 		{
-			Wave.waveInUnprepareHeader( myaif, ref myHdr, 
-				(uint)Marshal.SizeOf(myHdr) );
+			Wave.waveInUnprepareHeader( myaif, ref myHdr[0], 
+				(uint)Marshal.SizeOf(myHdr[0]) );
+			if (myHdrHandle.IsAllocated)
+			{// a buffer may be disposed twice: when done and when all are freed
+				((GCHandle)myHdr[0].dwUser).Free();
+				myHdrHandle.Free();
+				myDataHandle.Free();
+			}
 		}
 		#endregion
 		#region callback functions
@@ -54,8 +60,11 @@ namespace AudioIn
 				{//get back reference to client AudioIO class
 					GCHandle gch = (GCHandle)wavhdr.dwUser;
 					AudioCapture ain = (AudioCapture)gch.Target;
-					//tell client this buffer is done
-					ain.BlockDone();
+					//tell client this buffer is done, away from the driver's thread
+					System.Threading.ThreadPool.QueueUserWorkItem( delegate
+					{
+						try { lock (ain) ain.BlockDone(); } catch { }
+					});
 				}
 				catch
 				{
@@ -66,8 +75,8 @@ namespace AudioIn
 
 		public int GetData( ref IntPtr data)
 		{
-			data = myHdr.lpData;
-			return myHdr.dwBufferLength;
+			data = myHdr[0].lpData;
+			return myHdr[0].dwBufferLength;
 		}
 	}
 	#endregion
@@ -103,7 +112,7 @@ namespace AudioIn
 			nBlocks = 10;
 		}
 
-		public bool Load( int curDevice, Int16 nSamples, 
+		public bool Load( int curDevice, int nSamples, 
 			Int16 nBits, uint nBufferSize )
 		{//just open wave audio system
 			if (isRecording)
@@ -136,6 +145,8 @@ namespace AudioIn
 
 		public void BlockDone( )
 		{
+			if (!inited) // buffers handed back by the reset in FreeBuffers
+				return;
 			short nextBlock = (short)((curBlock == nBlocks) ? 0 : 
 				curBlock+1); 
 			InitBuffer((nextBlock == nBlocks) ? 0 : nextBlock+1);
@@ -177,6 +188,7 @@ namespace AudioIn
 		private void FreeBuffers()
 		{
 			inited = false;
+			Wave.waveInReset(aif); // hand back the queued buffers, else the device will not close
 			if (BuffersIn != null)
 			{
 				for (int i = 0; i < BuffersIn.Length; i++)

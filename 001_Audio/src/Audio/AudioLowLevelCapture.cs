@@ -38,7 +38,7 @@ namespace AudioLowLevel
 		[ DllImport( "winmm.dll" ) ]
 		public static extern int waveInGetNumDevs( );
 
-		[ DllImport( "winmm.dll" ) ]
+		[ DllImport( "winmm.dll", CharSet = CharSet.Unicode ) ] // WAVEINCAPSW, as WAVEINCAPS reads it
 		public static extern int waveInGetDevCaps( uint uDeviceID, Byte[] pwic,
 			uint cbwic );
 
@@ -109,7 +109,7 @@ namespace AudioLowLevel
 			 * structure so that interop will see the right size*/
 			public Int16 cbSize;
 
-			public PCMWAVEFORMAT( Int16 rate, Int16 bits )
+			public PCMWAVEFORMAT( int rate, Int16 bits )
 			{
 				wFormatTag = 0x0001;
 				nChannels = 0x0001;
@@ -272,6 +272,12 @@ namespace AudioIn
 		public static extern bool GetIconInfo( IntPtr hIcon, 
 			out ICONINFO piconinfo );
 
+		[ DllImport( "user32.dll" ) ]
+		public static extern bool DestroyIcon( IntPtr hIcon );
+
+		[ DllImport( "gdi32.dll" ) ]
+		public static extern bool DeleteObject( IntPtr hObject );
+
 		private byte[] mouseRef;
 		Rectangle area;
 		short counter;
@@ -315,7 +321,10 @@ namespace AudioIn
 						{
 							System.Drawing.Icon.FromHandle(hicon).Save(ms);
 							mouseCursor = ms.ToArray();
+							DeleteObject( iconInfo.hbmMask );
+							DeleteObject( iconInfo.hbmColor );
 						}
+						DestroyIcon( hicon );
 					}
 				}
 

@@ -6,7 +6,7 @@ namespace AudioOut
 {
 	internal class BufferOut : IDisposable
 	{
-		private Wave.WAVEHDR myHdr;
+		private Wave.WAVEHDR[] myHdr = new Wave.WAVEHDR[1]; // one header, pinned: the driver keeps its address
 		private GCHandle myHdrHandle;
 		private byte[] myData;
 		private GCHandle myDataHandle;
@@ -16,19 +16,25 @@ namespace AudioOut
 		{
 			myaif = aif;
 			myHdrHandle = GCHandle.Alloc( myHdr, GCHandleType.Pinned );
-			myHdr.dwUser = (IntPtr)GCHandle.Alloc(aout);
+			myHdr[0].dwUser = (IntPtr)GCHandle.Alloc(aout);
 			myData = new byte[aDataSize];
 			myDataHandle = GCHandle.Alloc(myData, GCHandleType.Pinned );
-			myHdr.lpData = myDataHandle.AddrOfPinnedObject();
-			myHdr.dwBufferLength = aDataSize;
-			uint result = Wave.waveOutPrepareHeader(myaif, ref myHdr, (uint)Marshal.SizeOf(myHdr) );
-			Marshal.Copy(aData, 0, myHdr.lpData, aDataSize);
-			Wave.waveOutWrite( myaif, ref myHdr, (uint)Marshal.SizeOf(myHdr) );
+			myHdr[0].lpData = myDataHandle.AddrOfPinnedObject();
+			myHdr[0].dwBufferLength = aDataSize;
+			uint result = Wave.waveOutPrepareHeader(myaif, ref myHdr[0], (uint)Marshal.SizeOf(myHdr[0]) );
+			Marshal.Copy(aData, 0, myHdr[0].lpData, aDataSize);
+			Wave.waveOutWrite( myaif, ref myHdr[0], (uint)Marshal.SizeOf(myHdr[0]) );
 		}
 
 		public void Dispose()
 		{
-			Wave.waveOutUnprepareHeader(myaif, ref myHdr, (uint)Marshal.SizeOf(myHdr) );
+			Wave.waveOutUnprepareHeader(myaif, ref myHdr[0], (uint)Marshal.SizeOf(myHdr[0]) );
+			if (myHdrHandle.IsAllocated)
+			{// a buffer may be disposed twice: when done and when all are freed
+				((GCHandle)myHdr[0].dwUser).Free();
+				myHdrHandle.Free();
+				myDataHandle.Free();
+			}
 		}
 		#endregion
 		#region callback function
@@ -41,8 +47,11 @@ namespace AudioOut
 				{//get back reference to client AudioIO class
 					GCHandle gch = (GCHandle)wavhdr.dwUser;
 					AudioPlayer aout = (AudioPlayer)gch.Target;
-					//tell client this buffer is done
-					aout.BlockDone();
+					//tell client this buffer is done, away from the driver's thread
+					System.Threading.ThreadPool.QueueUserWorkItem( delegate
+					{
+						try { lock (aout) aout.BlockDone(); } catch { }
+					});
 				}
 				catch
 				{
@@ -72,7 +81,7 @@ namespace AudioOut
 
 		private BufferDoneDelegate myBufferDone;
 
-		public AudioPlayer( int curDevice, short nSamples, 
+		public AudioPlayer( int curDevice, int nSamples, 
 			short nBits, BufferDoneDelegate nBufferDone )
 		{
 			this.curDevice = curDevice;
@@ -136,6 +145,7 @@ namespace AudioOut
 
 		private void FreeBuffers()
 		{
+			Wave.waveOutReset(aif); // hand back the queued buffers, else the device will not close
 			if (BuffersOut != null)
 			{
 				for (int i = 0; i < BuffersOut.Length; i++)

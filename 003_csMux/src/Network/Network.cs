@@ -12,6 +12,7 @@ namespace Network
     {
         public const int HEADER = 10;
         public const int CHUNK = 60000;
+        public const int LIMIT = 64 << 20; // the largest packet taken, above a 4K screen's whole frame
     }
 
     public class NetServer
@@ -79,6 +80,8 @@ namespace Network
                     int index = BitConverter.ToUInt16(dgram, 2);
                     int count = BitConverter.ToUInt16(dgram, 4);
                     int total = BitConverter.ToInt32(dgram, 6);
+                    if (total > Datagram.LIMIT)
+                        continue;
                     if (whole != null && c != counter)
                     {   // a datagram of this packet was lost: hand on what came
                         pending = dgram;

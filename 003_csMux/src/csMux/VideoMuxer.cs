@@ -36,6 +36,7 @@ namespace Mux
             netServ = new NetServer(netAddr, netPort);
 
 
+            isRunning = true; // before the thread that loops on it starts: Stop may come at once
             captThr = new Thread(new ThreadStart(CaptureAndSend));
             captThr.Start();
 
@@ -52,7 +53,6 @@ namespace Mux
         public void CaptureAndSend()
         {
             vCapt = new VideoCapture(area);
-            isRunning = true;
 
             int lpCount = 0;
             while (isRunning)
