@@ -7,7 +7,7 @@ namespace AudioIn
 	#region BufferIn class
 	internal class BufferIn : IDisposable
 	{
-		private Wave.WAVEHDR[] myHdr; // one header, pinned: the driver keeps its address
+		private Wave.WAVEHDR[] myHdr = new Wave.WAVEHDR[1]; // one header, pinned: the driver keeps its address
 		private GCHandle myHdrHandle;
 		private byte[] myData;
 		private GCHandle myDataHandle;
