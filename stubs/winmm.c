@@ -21,7 +21,7 @@ typedef struct { char *data; int length, recorded; void *user; int flags, loops;
 typedef void (*CALLBACK)(void *dev, int msg, int user, HDR *hdr, int param);
 
 typedef struct {
-	int input, started, paused, closing, resets;
+	int input, started, paused, closing, resets, busy;
 	int bytesPerSec;
 	CALLBACK callback;
 	FILE *file;
@@ -29,7 +29,7 @@ typedef struct {
 	int head, count;
 	pthread_t thread;
 	pthread_mutex_t lock;
-	pthread_cond_t wake;
+	pthread_cond_t wake, idle;
 } DEVICE;
 
 static double now(void)
@@ -88,6 +88,7 @@ static void *run(void *arg)
 			continue;
 		d->head = (d->head + 1) % MAXQ;
 		d->count--;
+		d->busy = 1;
 		pthread_mutex_unlock(&d->lock);
 		if (d->input) {
 			size_t n = d->file ? fread(h->data, 1, h->length, d->file) : 0;
@@ -99,6 +100,8 @@ static void *run(void *arg)
 		}
 		give_back(d, h);
 		pthread_mutex_lock(&d->lock);
+		d->busy = 0;
+		pthread_cond_broadcast(&d->idle);
 	}
 	pthread_mutex_unlock(&d->lock);
 	return NULL;
@@ -115,6 +118,7 @@ static int open_device(DEVICE **handle, FORMAT *format, CALLBACK callback, int i
 	d->file = name && *name ? fopen(name, input ? "rb" : "ab") : NULL;
 	pthread_mutex_init(&d->lock, NULL);
 	pthread_cond_init(&d->wake, NULL);
+	pthread_cond_init(&d->idle, NULL);
 	pthread_create(&d->thread, NULL, run, d);
 	*handle = d;
 	return 0;
@@ -159,7 +163,8 @@ static int close_device(DEVICE *d)
 	return 0; /* the device itself is kept: a late callback may still name it */
 }
 
-/* Stops the device and hands back each queued buffer, done, in order. */
+/* Stops the device and hands back each queued buffer, done, in order; once it returns,
+ * no buffer is touched or handed back any more. */
 static int reset(DEVICE *d)
 {
 	HDR *queued[MAXQ];
@@ -172,6 +177,8 @@ static int reset(DEVICE *d)
 	d->resets++;
 	if (d->input)
 		d->started = 0;
+	while (d->busy)
+		pthread_cond_wait(&d->idle, &d->lock);
 	pthread_mutex_unlock(&d->lock);
 	for (i = 0; i < n; i++)
 		give_back(d, queued[i]);

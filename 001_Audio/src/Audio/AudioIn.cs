@@ -173,7 +173,7 @@ namespace AudioIn
 		public void Stop( )
 		{
 			Wave.waveInStop( aif );
-			FreeBuffers();
+			lock (this) FreeBuffers(); // not while BlockDone handles a buffer
 			isRecording = false;
 		}
 
@@ -182,7 +182,7 @@ namespace AudioIn
 			myBufferProc = null;
 			//when AudioCapture disposed 
 			//(by doc close, app close) make sure clean up
-			FreeBuffers();
+			lock (this) FreeBuffers(); // not while BlockDone handles a buffer
 		}
 
 		private void FreeBuffers()

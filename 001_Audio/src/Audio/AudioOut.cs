@@ -140,7 +140,7 @@ namespace AudioOut
 		{
 			myBufferProc = null;
 //when AudioPlayer disposed (by doc close, app close) make sure clean up
-			FreeBuffers();
+			lock (this) FreeBuffers(); // not while BlockDone handles a buffer
 		}
 
 		private void FreeBuffers()
