@@ -4,7 +4,8 @@
  * As winmm does, it keeps the caller's header, writes to it when done and hands it back;
  * a reset returns what is queued, and a device with buffers queued does not close.
  * Input is read from the raw PCM file named by WINMM_INPUT (silence without one or past
- * its end); what is played is appended to the file named by WINMM_OUTPUT. */
+ * its end); what is played is appended to the file named by WINMM_OUTPUT.
+ * Built with -z nodelete: a device left open plays on while Mono unloads libraries at exit. */
 #include <pthread.h>
 #include <stdio.h>
 #include <stdlib.h>

@@ -45,7 +45,8 @@ public class AudioTests
 		var capture = new AudioCapture((buffer, size) => { lock (blocks) blocks.Add(buffer.Take(size).ToArray()); MoveObjects(); });
 		Assert.True(capture.Load(-1, 22050, 16, 4410));
 		Assert.True(capture.Start());
-		Thread.Sleep(800);
+		for (int i = 0; i < 30 && blocks.Count < 5; i++)
+			Thread.Sleep(100);
 		capture.Stop();
 		capture.Dispose();
 		Environment.SetEnvironmentVariable("WINMM_INPUT", null);

@@ -50,7 +50,7 @@ namespace AudioOut
 					//tell client this buffer is done, away from the driver's thread
 					System.Threading.ThreadPool.QueueUserWorkItem( delegate
 					{
-						try { lock (aout) aout.BlockDone(); } catch { }
+						try { lock (aout) aout.BlockDone(hdrvr); } catch { }
 					});
 				}
 				catch
@@ -110,13 +110,16 @@ namespace AudioOut
 			BuffersOut[bufNum] = new BufferOut(aif, this, aData, aDataSize);
 		}
 
-		public bool BlockDone( )
+		public bool BlockDone( IntPtr device )
 		{
+			if (device != aif) // the last buffer of a device that Pause and Load left behind
+				return true;
 			short newBuf = (short)(curBuf == 0 ? 1 : 0);
 			BuffersOut[curBuf].Dispose();
 			System.Threading.Thread.Sleep(100);
-			myBufferDone( curBuf);
-			curBuf = newBuf;
+			short doneBuf = curBuf;
+			curBuf = newBuf; // before myBufferDone: it may Load the player again, which starts at 0
+			myBufferDone( doneBuf);
 			return true;
 		}
 
