@@ -208,7 +208,7 @@ int waveInGetNumDevs(void) { return 1; }
 
 /* The capabilities as winmm has them: WAVEINCAPSA (48 bytes, the name in single bytes)
  * and WAVEINCAPSW (80 bytes, the name in UTF-16). */
-static int caps(unsigned id, unsigned char *caps, unsigned size, int wide)
+static int get_caps(unsigned id, unsigned char *caps, unsigned size, int wide)
 {
 	const char *name = "Stand-in sound card";
 	int i;
@@ -220,5 +220,5 @@ static int caps(unsigned id, unsigned char *caps, unsigned size, int wide)
 	return 0;
 }
 
-int waveInGetDevCapsA(unsigned id, unsigned char *c, unsigned size) { return caps(id, c, size, 0); }
-int waveInGetDevCapsW(unsigned id, unsigned char *c, unsigned size) { return caps(id, c, size, 1); }
+int waveInGetDevCapsA(unsigned id, unsigned char *c, unsigned size) { return get_caps(id, c, size, 0); }
+int waveInGetDevCapsW(unsigned id, unsigned char *c, unsigned size) { return get_caps(id, c, size, 1); }
