@@ -1,5 +1,5 @@
 /* Stand-in for winmm.dll (the sound card), loaded by Mono as libwinmm.so in its place.
- * Only the waveIn/waveOut functions that 001_Audio calls. One device; a buffer is done
+ * Only the waveIn/waveOut functions that the Audio library calls. One device; a buffer is done
  * when the time its bytes take at the format's rate has passed, in the order it was added.
  * As winmm does, it keeps the caller's header, writes to it when done and hands it back;
  * a reset returns what is queued, and a device with buffers queued does not close.
