@@ -151,8 +151,7 @@ namespace AudioIn
 				curBlock+1); 
 			InitBuffer((nextBlock == nBlocks) ? 0 : nextBlock+1);
 			IntPtr data = IntPtr.Zero;
-			int dataSize = 0;
-			dataSize = BuffersIn[curBlock].GetData(ref data);
+			int dataSize = BuffersIn[curBlock].GetData(ref data);
 			byte[] buffer = new byte[dataSize];
 			Marshal.Copy (data, buffer, 0, dataSize);
 			BuffersIn[curBlock].Dispose();

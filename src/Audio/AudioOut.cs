@@ -21,7 +21,7 @@ namespace AudioOut
 			myDataHandle = GCHandle.Alloc(myData, GCHandleType.Pinned );
 			myHdr[0].lpData = myDataHandle.AddrOfPinnedObject();
 			myHdr[0].dwBufferLength = aDataSize;
-			uint result = Wave.waveOutPrepareHeader(myaif, ref myHdr[0], (uint)Marshal.SizeOf(myHdr[0]) );
+			Wave.waveOutPrepareHeader(myaif, ref myHdr[0], (uint)Marshal.SizeOf(myHdr[0]) );
 			Marshal.Copy(aData, 0, myHdr[0].lpData, aDataSize);
 			Wave.waveOutWrite( myaif, ref myHdr[0], (uint)Marshal.SizeOf(myHdr[0]) );
 		}

@@ -149,7 +149,7 @@ namespace Mux
             {
                 try
                 {
-                    ht.Add((long)value.timeStamp, value);
+                    ht.Add(value.timeStamp, value);
                 }
                 catch
                 {
@@ -167,9 +167,7 @@ namespace Mux
            
             lock(ht)
             {
-                ICollection kcol = ht.Keys;
-
-                foreach (long tStamp in kcol)
+                foreach (long tStamp in ht.Keys)
                 {
                     if (soonest > tStamp)
                         soonest = tStamp;

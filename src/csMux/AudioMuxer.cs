@@ -81,7 +81,7 @@ namespace Mux
             AUDIOPACKET ap = new AUDIOPACKET(DateTime.UtcNow, size, buffer, mPoint, mSize, mCursor, bbDraw);
             byte[] temp = ap.GetBytes();
             netServ.sendByte(temp, temp.Length, counter);
-            if (counter == 65535)
+            if (counter == ushort.MaxValue)
                 counter = 0;
             else
                 counter++;

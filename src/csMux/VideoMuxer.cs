@@ -75,7 +75,7 @@ namespace Mux
                 tmpA2 = VP.GetBytes();
                 netServ.sendByte(tmpA2, tmpA2.Length, counter);
                 lpCount--;
-                if (counter == 65535)
+                if (counter == ushort.MaxValue)
                     counter = 0;
                 else
                     counter++;
