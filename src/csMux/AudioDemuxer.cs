@@ -45,8 +45,6 @@ namespace Mux
             netThr = new Thread(new ThreadStart(NetThread));
             netThr.Start();
 
-            isRunning = true;
-
             decodeThr = new Thread(new ThreadStart(DecodePacket));
             decodeThr.Start();
         }

@@ -36,8 +36,6 @@ namespace Mux
             gpThr = new Thread(new ThreadStart(GetPacketThread));
             gpThr.Start();
 
-            isRunning = true;
-
             syncThr = new Thread(new ThreadStart(SyncThread));
             syncThr.Start();
 
