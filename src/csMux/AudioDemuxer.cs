@@ -62,21 +62,21 @@ namespace Mux
 
 
             
-            byte[] bTmp = null;
-            int tmpInt = 0;
+            byte[] packet = null;
+            int packetSize = 0;
 
            // wait until the first packet arrives
             while (isRunning)
             {
-                netClient.recvByte(ref bTmp, ref tmpInt);
+                netClient.recvByte(ref packet, ref packetSize);
 
-                if (tmpInt != bTmp.Length || tmpInt == 0)
+                if (packetSize != packet.Length || packetSize == 0)
                     continue;
 
                 AUDIOPACKET AP = new AUDIOPACKET();
 
                 // convert it to a proper packet
-                if (AP.SetBytes(ref bTmp))
+                if (AP.SetBytes(ref packet))
                 {
                     pList.Add(AP);
 

@@ -69,18 +69,18 @@ namespace Mux
             ushort mSize = 0;
             byte[] mCursor = new byte[0];
             Point mPoint = Point.Empty;
-            bool bbDraw = false;
+            bool bDraw = false;
 
-            if ((bbDraw = mCapt.getPosition(ref mPoint)))
+            if ((bDraw = mCapt.getPosition(ref mPoint)))
             {
                 if (mCapt.getPointer(ref mCursor))
                 {
                     mSize = (ushort)mCursor.Length;
                 }
             }
-            AUDIOPACKET ap = new AUDIOPACKET(DateTime.UtcNow, size, buffer, mPoint, mSize, mCursor, bbDraw);
-            byte[] temp = ap.GetBytes();
-            netServ.sendByte(temp, temp.Length, counter);
+            AUDIOPACKET ap = new AUDIOPACKET(DateTime.UtcNow, size, buffer, mPoint, mSize, mCursor, bDraw);
+            byte[] packet = ap.GetBytes();
+            netServ.sendByte(packet, packet.Length, counter);
             if (counter == ushort.MaxValue)
                 counter = 0;
             else

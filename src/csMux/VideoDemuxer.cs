@@ -68,22 +68,22 @@ namespace Mux
         private void GetPacketThread()
         {
 
-            byte[] bTmp = null;
-            int tmpInt = 0;
+            byte[] packet = null;
+            int packetSize = 0;
            
             // wait until the first packet arrives
             while (isRunning)
             {
-                netClient.recvByte(ref bTmp, ref tmpInt);
+                netClient.recvByte(ref packet, ref packetSize);
 
                 // wait until the first frame of the video arrives
-                if (tmpInt == 0)
+                if (packetSize == 0)
                     continue;
 
                 VIDEOPACKET VP = new VIDEOPACKET();
 
                 // convert it to a proper packet
-                if (!VP.SetBytes(ref bTmp))
+                if (!VP.SetBytes(ref packet))
                 {
                     continue;
                 }

@@ -58,22 +58,22 @@ namespace Mux
             while (isRunning)
             {
                 VIDEOPACKET VP;
-                byte[] tmpA, tmpA2;
+                byte[] frame, packet;
                 if (lpCount == 0)
                 {
-                    tmpA = vCapt.getKeyFrame(keyFrameLowQ);
+                    frame = vCapt.getKeyFrame(keyFrameLowQ);
                     lpCount = keyFrameCount;
-                    VP = new VIDEOPACKET(DateTime.UtcNow, tmpA.Length, tmpA, true);
+                    VP = new VIDEOPACKET(DateTime.UtcNow, frame.Length, frame, true);
                 }
                 else
                 {
 
-                    tmpA = vCapt.getInterFrame();
-                    VP = new VIDEOPACKET(DateTime.UtcNow, tmpA.Length, tmpA, false);
+                    frame = vCapt.getInterFrame();
+                    VP = new VIDEOPACKET(DateTime.UtcNow, frame.Length, frame, false);
                 }
 
-                tmpA2 = VP.GetBytes();
-                netServ.sendByte(tmpA2, tmpA2.Length, counter);
+                packet = VP.GetBytes();
+                netServ.sendByte(packet, packet.Length, counter);
                 lpCount--;
                 if (counter == ushort.MaxValue)
                     counter = 0;
